@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace TELTATRO.VideoProducerContext.DataAccess.Persistence;
+
+/// <summary>One table: its columns, in order, and any indexes that go with it.</summary>
+public sealed record TableDefinition(string Name, IReadOnlyList<ColumnDefinition> Columns, IReadOnlyList<string> Indexes)
+{
+	public string CreateTableSQL()
+	{
+		var columns = string.Join(",\n  ", Columns.Select(column => column.Definition));
+		// IF NOT EXISTS leaves an existing table as it is, so columns added later reach older
+		// files only through the reconciler.
+		return $"CREATE TABLE IF NOT EXISTS {Name} (\n  {columns}\n);";
+	}
+
+	public string CreateIndexSQL()
+	{
+		// Each index entry is a complete statement ending in its own semicolon, so they join into
+		// one batch.
+		return string.Join("\n", Indexes);
+	}
+
+	public string CreateSQL()
+	{
+		return Indexes.Count == 0 ? CreateTableSQL() : CreateTableSQL() + "\n" + CreateIndexSQL();
+	}
+}

@@ -1,0 +1,17 @@
+using TELTATRO.Common.AppOptions;
+using TELTATRO.VideoProducerContext.Core.OperationResults;
+using System.Collections.Generic;
+using System.Text.Json;
+
+namespace TELTATRO.VideoProducerContext.DataAccess.ProjectFolders;
+
+public interface IProjectFolderList
+{
+    /// <summary>
+    /// Changes go through Add and Remove, since Paths is read-only.
+    /// </summary>
+    IReadOnlyList<string> Paths { get; }
+
+    void Add(string projectFolder);
+    void Remove(string projectFolder);
+}
