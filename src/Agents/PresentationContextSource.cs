@@ -78,7 +78,7 @@ public sealed class PresentationContextSource : IAgentOwnerContextSource
         // ignored.
         var state = folders.FirstOrDefault(candidate =>
             candidate.PresentationID == presentation._id
-            && candidate.Status == ProjectFolderStatus.Linked);
+            && candidate.Status == ProjectFolderStatus.Loaded);
         if (state is null) return null;
         var problems = await _problems.ForPresentation(presentation._id, token).ConfigureAwait(false);
         // Presentation media comes first, then media of the selected storyboard, if any.

@@ -25,11 +25,12 @@ public static class AuditStamp
     /// <param name="entity">The entity about to be saved.</param>
     /// <param name="isNew">Whether the save inserts the entity, stamping created-at / created-by.</param>
     /// <param name="clock">The time source for the save.</param>
-    public static void Apply(AuditedEntity entity, bool isNew, TimeProvider clock)
+    /// <returns>The entity it stamped.</returns>
+    public static T Apply<T>(T entity, bool isNew, TimeProvider clock) where T : AuditedEntity
     {
         // The user name and the clock's local time, with its offset, are both fixed once here, so
         // every field stamped by this save shares one instant and one user.
-        Apply(entity, isNew, Environment.UserName, clock.GetLocalNow());
+        return Apply(entity, isNew, Environment.UserName, clock.GetLocalNow());
     }
 
     /// <summary>
@@ -40,7 +41,8 @@ public static class AuditStamp
     /// <param name="isNew">Whether the save inserts the entity, stamping created-at / created-by.</param>
     /// <param name="userName">The running user, for the created-by / updated-by columns.</param>
     /// <param name="now">The wall-clock instant of the save.</param>
-    public static void Apply(AuditedEntity entity, bool isNew, string userName, DateTimeOffset now)
+    /// <returns>The entity it stamped.</returns>
+    public static T Apply<T>(T entity, bool isNew, string userName, DateTimeOffset now) where T : AuditedEntity
     {
         // An identity already assigned is kept, so a re-save keeps the row's key.
         if (entity._id == Guid.Empty)
@@ -59,5 +61,6 @@ public static class AuditStamp
         // A new entity gets the same instant for created and updated.
         entity.DateUpdated = now;
         entity.UpdatedBy = userName;
+        return entity;
     }
 }

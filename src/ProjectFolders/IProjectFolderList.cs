@@ -1,5 +1,3 @@
-using TELTATRO.Common.AppOptions;
-using TELTATRO.VideoProducerContext.Core.OperationResults;
 using System.Collections.Generic;
 using System.Text.Json;
 

@@ -331,7 +331,7 @@ namespace TELTATRO.VideoProducerContext.DataAccess.ProjectFolders
 
         private static ProjectFileProblem Problem(string file, System.Guid? recordID, string message,
             ProjectFileProblemKind kind = ProjectFileProblemKind.BrokenReference)
-            => new(file, kind, recordID, message, ProjectFileRepairs.For(kind));
+            => new(file, kind, recordID, message, ProjectFileRepairs.For(kind, false, false));
 
         /// <summary>
         /// Drop changes the storyboard or card that the link was found on. It is only run by

@@ -76,7 +76,7 @@ internal static class ProjectFolderReader
         public IReadOnlyList<ProjectFileProblem> WithoutAgent() =>
             [.. Items.Select(problem => problem with
             {
-                Repairs = [.. problem.Repairs.Where(repair => repair != ProjectFileRepair.Agent)]
+                Repairs = [.. problem.Repairs.Where(repair => repair != ProjectFileRepair.AskAgent)]
             })];
     }
 
@@ -262,7 +262,7 @@ internal static class ProjectFolderReader
                 // what the app reports about the record is the file's name.
                 var what = heldID == Guid.Empty ? "no usable _id" : $"the _id {heldID:D}";
                 // Guid.Empty is worded as "no usable _id" rather than shown as an id of zeros.
-                problems.Add(name, ProjectFileProblemKind.RecordIdMismatch, recordID,
+                problems.Add(name, ProjectFileProblemKind.FileNameDoesNotMatchContent, recordID,
                     $"The file name is {recordID:D} but the file holds {what}. The app uses the file name.");
                 // The corrected text is parsed again into a throwaway note list. The notes from
                 // the first parse are already on the list and would otherwise appear twice.

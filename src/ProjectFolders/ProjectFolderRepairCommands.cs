@@ -118,7 +118,7 @@ public sealed class ProjectFolderRepairCommands : IProjectFileRepairCommands
 
         switch (repair)
         {
-            case ProjectFileRepair.WriteTheFileBack:
+            case ProjectFileRepair.UseHeldCopy:
                 string? heldText = HeldText(project, file)
                     ?? throw new InvalidOperationException($"The app holds no earlier copy of {file}.");
                 ProjectFolderFiles.WriteIfChanged(path, heldText);

@@ -446,7 +446,7 @@ public sealed class ProjectFolderStore
 			return entry;
 		}
 
-		ProjectFolderReader.Result result = ProjectFolderReader.Read(entry.Path, _dropbox);
+		ProjectFolderReader.Result result = ProjectFolderReader.Read(entry.Path, _dropbox, null);
 
 		if (result.Project is null)
 		{

@@ -13,6 +13,40 @@ internal static class LenientJson
     private static readonly string[] RetiredKeys = ["pictureStamp"];
     private const int MaxRemovals = 20;
 
+    /// <summary>
+    /// Reads the record as <typeparamref name="T"/> field by field instead of refusing it: a value
+    /// that does not read is noted and left out, and the rest is read again.
+    /// </summary>
+    public static T Deserialize<T>(JsonObject node, JsonSerializerOptions options, List<JsonNote>? notes, string emptyMessage)
+    {
+        // An empty record is refused, because reading it would give an entity of defaults that the
+        // file never said anything about.
+        if (node.Count == 0) throw new JsonException(emptyMessage);
+        // Notes are optional so a later re-read of the same text stays quiet; nothing below depends
+        // on them, so what is read is the same either way.
+        if (notes != null) AddUnknownKeys(node, options, typeof(T), notes);
+        // Values are removed as they fail, so the work is done on a copy and the caller's node stays
+        // as the file holds it.
+        JsonObject copy = (JsonObject)node.DeepClone();
+        for (int removals = 0; ; removals++)
+        {
+            try
+            {
+                return JsonSerializer.Deserialize<T>(copy, options)!;
+            }
+            // Only a value the path leads to can be left out. The root, a path that leads nowhere and
+            // a record past MaxRemovals are rethrown for the reader to report as unreadable.
+            catch (JsonException error) when (removals < MaxRemovals && error.Path != null && Locate(copy, error.Path) is Target target)
+            {
+                ProjectFileProblemKind kind = target.Segments.Count == 1 ? ProjectFileProblemKind.ValueNotUnderstood : ProjectFileProblemKind.NestedValueNotUnderstood;
+                notes?.Add(new JsonNote(kind, $"The value {target.ValueText} of `{target.DisplayPath}` is not one the app understands, so the app reads the file without it. It should be {AllowedValues(options, typeof(T), target.Segments)}."));
+                // One value per pass: removing an array item shifts the items after it, so the next
+                // failure is located afresh in the changed copy.
+                target.Remove();
+            }
+        }
+    }
+
     /// <summary>Names a JSON key the app does not know, and says what happens to it next time the app saves — which is that the key is gone.</summary>
     private static void AddUnknownKeys(JsonObject node, JsonSerializerOptions options, Type type, List<JsonNote> notes)
     {

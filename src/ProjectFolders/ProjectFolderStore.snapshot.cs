@@ -82,13 +82,35 @@ internal static class ProjectFileRepairs
         var repairs = new List<ProjectFileRepair>();
         switch (kind)
         {
+            case ProjectFileProblemKind.Unreadable or ProjectFileProblemKind.ConflictMarkers or ProjectFileProblemKind.StrandedRecord:
+                if (hasHeldCopy && kind != ProjectFileProblemKind.StrandedRecord) repairs.Add(ProjectFileRepair.UseHeldCopy);
+                if (canRestoreFromGit) repairs.Add(ProjectFileRepair.RestoreFromGit);
+                if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
+                break;
             case ProjectFileProblemKind.ValueNotUnderstood or ProjectFileProblemKind.NestedValueNotUnderstood:
                 if (hasHeldCopy) repairs.Add(ProjectFileRepair.UseHeldCopy);
                 if (canRestoreFromGit) repairs.Add(ProjectFileRepair.RestoreFromGit);
+                repairs.Add(ProjectFileRepair.KeepAsRead);
                 if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
                 repairs.Add(ProjectFileRepair.EditValue);
                 break;
-            case ProjectFileProblemKind.StoryboardCouldNotBeReadAndWasRebuilt or ProjectFileProblemKind.UnknownKeyWillBeDroppedOnSave:
+            case ProjectFileProblemKind.UnknownKeyWillBeDroppedOnSave:
+                repairs.Add(ProjectFileRepair.KeepAsRead);
+                if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
+                break;
+            case ProjectFileProblemKind.MissingID or ProjectFileProblemKind.DuplicateID:
+                repairs.Add(ProjectFileRepair.GiveANewID);
+                if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
+                break;
+            case ProjectFileProblemKind.BrokenReference:
+                repairs.Add(ProjectFileRepair.RemoveTheLink);
+                if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
+                break;
+            case ProjectFileProblemKind.FileNameDoesNotMatchContent:
+                repairs.Add(ProjectFileRepair.RenameToMatchID);
+                if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
+                break;
+            case ProjectFileProblemKind.StoryboardCouldNotBeReadAndWasRebuilt:
                 repairs.Add(ProjectFileRepair.AskAgent);
                 repairs.Add(ProjectFileRepair.RebuildFromCards);
                 break;
@@ -100,7 +122,7 @@ internal static class ProjectFileRepairs
                 repairs.Add(ProjectFileRepair.AskAgent);
                 repairs.Add(ProjectFileRepair.EditValue);
                 break;
-            case ProjectFileProblemKind.FileNameDoesNotMatchContent or ProjectFileProblemKind.CannotSaveNewIdentity:
+            case ProjectFileProblemKind.CannotSaveNewIdentity:
                 repairs.Add(ProjectFileRepair.PickNewIdentity);
                 repairs.Add(ProjectFileRepair.AskAgent);
                 break;

@@ -51,7 +51,7 @@ internal static class ProjectFolderWriter
          List<Guid> cardIDs = storyboard.Keyframes.Select(card => card._id).ToList();
          string storyboardText = ProjectFolderJson.StoryboardText(storyboard, cardIDs);
          ProjectFolderFiles.WriteIfChanged(ProjectFolderPaths.StoryboardFile(folder), storyboardText);
-         project.Storyboard = new Stored<Storyboard>(storyboardText, ProjectFolderJson.ReadStoryboard(storyboardText).record);
+         project.Storyboard = new Stored<Storyboard>(storyboardText, ProjectFolderJson.ReadStoryboard(storyboardText).Storyboard);
          // The declared order is the storyboard's own card order.
          project.DeclaredCardOrder = cardIDs;
       }

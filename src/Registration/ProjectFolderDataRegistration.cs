@@ -15,7 +15,6 @@ using TELTATRO.VideoProducerContext.DataAccess.Domain.Presentations;
 using TELTATRO.VideoProducerContext.DataAccess.Domain.Storyboards;
 using TELTATRO.VideoProducerContext.DataAccess.Media;
 using TELTATRO.VideoProducerContext.DataAccess.ProjectFolders;
-using TELTATRO.VideoProducerContext.LocalFiles;
 
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;

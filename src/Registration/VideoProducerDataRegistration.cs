@@ -1,4 +1,3 @@
-using TELTATRO.Agents.Drivers;
 using TELTATRO.Agents.Drivers.Context;
 using TELTATRO.Common.Logging;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Commands;
@@ -8,7 +7,6 @@ using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Queries;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Queries;
-using TELTATRO.VideoProducerContext.Core.Files;
 using TELTATRO.VideoProducerContext.Core.Media;
 using TELTATRO.VideoProducerContext.DataAccess.Agents;
 using TELTATRO.VideoProducerContext.DataAccess.Domain.MediaItems;

@@ -1,6 +1,6 @@
 using System.Text.Json.Nodes;
 using TELTATRO.Data.Core;
-using TELTATRO.FilesContext.Core;
+using TELTATRO.FilesContext.Core.Files;
 using TELTATRO.FilesContext.Core.Keys;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Logic;
@@ -154,7 +154,7 @@ public sealed class ProjectFolderMediaItemCommands
 
 	#region IMediaItemFileStateCommands
 
-	public Task SetFileState(Guid mediaID, Files.FileKind kind, long? sizeBytes, DateTimeOffset? dateModified,
+	public Task SetFileState(Guid mediaID, FileKind kind, long? sizeBytes, DateTimeOffset? dateModified,
 		bool isMissing, CancellationToken token = default)
 	{
 		// File state is kept apart from the item's text. Only the kind passes through Change, in a

@@ -344,6 +344,6 @@ public sealed class SQLiteMediaItemCommands : IMediaItemCommands, IMediaItemFile
     using var reader = command.ExecuteReader();
     if (!reader.Read())
       return null;
-    return (Convert.ToInt32(reader[0]), reader[1].ReadDateTimeOffset(), reader[2].ReadText());
+    return (Convert.ToInt32(reader[0]), SQLiteValue.ReadDateTimeOffset(reader[1]), SQLiteValue.ReadText(reader[2]));
   }
 }

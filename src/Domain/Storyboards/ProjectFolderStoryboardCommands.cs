@@ -168,7 +168,7 @@ public sealed class ProjectFolderStoryboardCommands : IStoryboardCommands
             // other. The merged result is normalised by reading it and writing it back.
             string cardText = !added && mark != null && project.Cards[keyframe._id].Text != mark.Text
                 ? ProjectFolderJson.CardText(ProjectFolderJson.ReadCard(ProjectFolderMerge.Text(
-                    mark.Text, record, project.Cards[keyframe._id].Text)))
+                    mark.Text, record, project.Cards[keyframe._id].Text, Array.Empty<string>())))
                 : record;
             WriteCard(project, keyframe._id, cardText);
             // The baseline records the caller's record, not the merged text.
