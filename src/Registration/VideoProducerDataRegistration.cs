@@ -85,13 +85,15 @@ public static class VideoProducerDataRegistration
             provider => new SQLiteMediaItemQueries(
                 provider.GetRequiredService<SQLiteDatabase>() ) );
 
-        // One instance serves the three command interfaces and the overlay apply below, as with
+        // One instance serves the four command interfaces and the overlay apply below, as with
         // the presentation commands.
         services.AddSingleton(
             provider => new SQLiteMediaItemCommands(
                 provider.GetRequiredService<SQLiteDatabase>(),
                 provider.GetRequiredService<TimeProvider>() ) );
         services.AddSingleton<IMediaItemCommands>(
+            provider => provider.GetRequiredService<SQLiteMediaItemCommands>() );
+        services.AddSingleton<IMediaItemFileStateCommands>(
             provider => provider.GetRequiredService<SQLiteMediaItemCommands>() );
         services.AddSingleton<IMediaTakeCommands>(
             provider => provider.GetRequiredService<SQLiteMediaItemCommands>() );
