@@ -5,7 +5,7 @@ public static class RelativePath
 {
     /// <summary>The path's segments; backslashes count as separators and empty and "." segments are dropped, ".." is kept.</summary>
     public static string[] Segments(string? path) =>
-        (path ?? "").Split('/', '\\').Select(segment => segment.Trim()).Where(segment => segment.Length > 0 && segment != ".").ToArray();
+        (path ?? "").Split('/', '\\').Where(segment => segment.Length > 0 && segment != ".").ToArray();
 
     /// <summary>The path in its plain form: "/"-separated, no leading, trailing or doubled separator.</summary>
     public static string Normalize(string? path) => string.Join('/', Segments(path));

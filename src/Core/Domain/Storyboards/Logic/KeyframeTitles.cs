@@ -5,7 +5,7 @@ namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 /// <summary>A card's title when none was chosen: the first line of the first of its prompt, reasoning, narration and label that says anything.</summary>
 public static class KeyframeTitles
 {
-    /// <summary>At most this many characters, cut at a word where one ends before it.</summary>
+    /// <summary>A longer line is cut to this many characters at most, at a word where one ends before it, and marked with an ellipsis.</summary>
     private const int MaxLength = 60;
 
     public static string Derive(string? prompt, string? why, string? narration, string? label)

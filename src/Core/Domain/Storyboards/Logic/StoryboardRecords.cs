@@ -13,7 +13,7 @@ public static class NextStepMarks
     /// <summary>Drops the marks whose card is no longer on the storyboard.</summary>
     public static void Prune(Storyboard storyboard)
     {
-        var cards = storyboard.Keyframes.Select(card => card._id).ToHashSet();
+        var cards = storyboard.Keyframes.Select(card => card._id).Where(id => id != Guid.Empty).ToHashSet();
         storyboard.NextStepMarks.RemoveAll(mark => !cards.Contains(mark.KeyframeID));
     }
 }
