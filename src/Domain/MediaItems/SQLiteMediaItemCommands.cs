@@ -304,7 +304,7 @@ public sealed class SQLiteMediaItemCommands : IMediaItemCommands, IMediaItemFile
       moved += Rewrite(connection, transaction, "storyboards",
         new[] { "base_prompt_json", "character_sheets_json", "locations_json", "scenes_json", "next_step_marks_json", "props_json", "clip_prompts_json" }, oldMediaID, newMediaID, stamp, hasAuditColumns: true);
       moved += Rewrite(connection, transaction, "keyframes",
-        new[] { "image_media_item_id", "end_image_media_item_id", "asset_media_item_id", "card_image_media_item_id", "made_from_media_item_id" }, oldMediaID, newMediaID, stamp, hasAuditColumns: false);
+        new[] { "image_media_item_id", "end_image_media_item_id", "asset_media_item_id", "card_image_media_item_id", "made_from_media_item_id", "picture_baseline" }, oldMediaID, newMediaID, stamp, hasAuditColumns: false);
       // This runs after the carry-over copy, so an old id inside a take just copied onto the new
       // item is rewritten too.
       moved += Rewrite(connection, transaction, "media_items", new[] { "take_json", "style_stamp_json" }, oldMediaID, newMediaID, stamp, hasAuditColumns: true);
