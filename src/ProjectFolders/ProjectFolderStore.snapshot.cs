@@ -82,10 +82,13 @@ internal static class ProjectFileRepairs
         var repairs = new List<ProjectFileRepair>();
         switch (kind)
         {
-            case ProjectFileProblemKind.Unreadable or ProjectFileProblemKind.ConflictMarkers or ProjectFileProblemKind.StrandedRecord:
-                if (hasHeldCopy && kind != ProjectFileProblemKind.StrandedRecord) repairs.Add(ProjectFileRepair.UseHeldCopy);
+            case ProjectFileProblemKind.Unreadable or ProjectFileProblemKind.ConflictMarkers:
+                if (hasHeldCopy) repairs.Add(ProjectFileRepair.UseHeldCopy);
+                if (canRestoreFromGit) repairs.Add(ProjectFileRepair.RestoreFromGit);
+                if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
+                break;
+            case ProjectFileProblemKind.StrandedRecord:
                 // Git gives back a file at its own path, so it cannot clear a stranded file's name.
-                if (canRestoreFromGit && kind != ProjectFileProblemKind.StrandedRecord) repairs.Add(ProjectFileRepair.RestoreFromGit);
                 if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
                 break;
             case ProjectFileProblemKind.ValueNotUnderstood or ProjectFileProblemKind.NestedValueNotUnderstood:
