@@ -20,11 +20,13 @@ public static class FileKindByExtension
 
 public static class SafeName
 {
+    /// <summary>What no platform allows in a file name.</summary>
+    private static readonly HashSet<char> Invalid = [.. Path.GetInvalidFileNameChars(), .. "<>:\"/\\|?*"];
+
     /// <summary>A name safe for a file on any platform: an already-safe name comes back unchanged.</summary>
     public static string ForFile(string? name)
     {
-        var invalid = Path.GetInvalidFileNameChars().Concat("<>:\"/\\|?*").ToHashSet();
-        var safe = new string((name ?? "").Select(character => invalid.Contains(character) || char.IsControl(character) ? '_' : character).ToArray())
+        var safe = new string((name ?? "").Select(character => Invalid.Contains(character) || char.IsControl(character) ? '_' : character).ToArray())
             .TrimEnd(' ', '.').TrimStart(' ');
         return safe.Length == 0 ? "_" : safe;
     }

@@ -47,7 +47,7 @@ public sealed class PictureStampingStoryboardCommands(IStoryboardCommands inner,
 
     private void Stamp(Keyframe card, Keyframe? stored)
     {
-        if (card.PictureBaseline is null || card.ImageMediaItemID == (stored is null ? null : stored.ImageMediaItemID))
+        if (card.PictureBaseline is null || card.ImageMediaItemID == stored?.ImageMediaItemID)
             return;
         card.PictureBaseline = new PictureBaseline(card.ImageMediaItemID, source.Name, clock.GetUtcNow());
     }
