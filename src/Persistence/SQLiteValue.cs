@@ -104,7 +104,7 @@ public static class SQLiteValue
 	/// </summary>
 	public static string ReadNullableText(object value)
 	{
-		return IsEmpty(value) ? null : (string)value;
+		return value is null or DBNull ? null : (string)value;
 	}
 
 	/// <summary>

@@ -56,7 +56,7 @@ internal static class LenientJson
         foreach (JsonPropertyInfo property in options.GetTypeInfo(type).Properties)
         {
             Type? element = ElementObjectType(property.PropertyType);
-            if (element != null && node[property.Name] is JsonArray items)
+            if (element != null && Child(node, property.Name).node is JsonArray items)
             {
                 JsonTypeInfo info = options.GetTypeInfo(element);
                 for (int index = 0; index < items.Count; index++)

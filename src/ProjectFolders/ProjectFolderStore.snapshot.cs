@@ -115,24 +115,24 @@ internal static class ProjectFileRepairs
                 if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
                 break;
             case ProjectFileProblemKind.StoryboardCouldNotBeReadAndWasRebuilt:
-                repairs.Add(ProjectFileRepair.AskAgent);
+                if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
                 repairs.Add(ProjectFileRepair.RebuildFromCards);
                 break;
             case ProjectFileProblemKind.MoreThanOnePlayheadOnCard:
                 repairs.Add(ProjectFileRepair.BringPlayheadsTogether);
-                repairs.Add(ProjectFileRepair.AskAgent);
+                if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
                 break;
             case ProjectFileProblemKind.StoryboardMentionsCardThatDoesNotExist:
-                repairs.Add(ProjectFileRepair.AskAgent);
+                if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
                 repairs.Add(ProjectFileRepair.EditValue);
                 break;
             case ProjectFileProblemKind.CannotSaveNewIdentity:
                 repairs.Add(ProjectFileRepair.PickNewIdentity);
-                repairs.Add(ProjectFileRepair.AskAgent);
+                if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
                 break;
             case ProjectFileProblemKind.ThisProjectFileIsOpenAsMoreThanOneProject:
                 repairs.Add(ProjectFileRepair.TakeOwnerOver);
-                repairs.Add(ProjectFileRepair.AskAgent);
+                if (hasAgent) repairs.Add(ProjectFileRepair.AskAgent);
                 break;
             default:
                 throw new ArgumentOutOfRangeException(nameof(kind), kind, "No repairs are defined for this kind of problem.");
