@@ -6,13 +6,13 @@ namespace TELTATRO.VideoProducerContext.DataAccess.Persistence;
 
 /// <summary>
 /// Reads and writes the storyboard animatic approval marks on the sidecar <c>BasePromptJSON</c>
-/// column (<c>AnimaticApproval</c> and <c>AnimaticBuiltVersion</c>, story 101).
+/// column (<c>AnimaticApproval</c> and <c>AnimaticBuiltVersion</c>).
 /// <para>
 /// The mark is additive: it is an optional property folded into the same
 /// <see cref="Storyboard"/> object <c>BasePrompt</c> persists under, so the prompt is unchanged
 /// wherever the mark is absent and a project saved before one existed is not marked (both read
 /// back as "no mark"). The same constraint applies to the built-version property and to the
-/// milestone-three credit ledger, which rides the same object under <see cref="CreditLedgerKey"/>.
+/// credit ledger, which rides the same object under <see cref="CreditLedgerKey"/>.
 /// </para>
 /// </summary>
 internal static class AnimaticMarksColumn
@@ -23,7 +23,7 @@ internal static class AnimaticMarksColumn
     /// <summary>The JSON property the marks dictionary carries the built version under.</summary>
     public const string BuiltVersionKey = "AnimaticBuiltVersion";
 
-    /// <summary>The JSON property the marks dictionary carries the milestone-three credit ledger under.</summary>
+    /// <summary>The JSON property the marks dictionary carries the credit ledger under.</summary>
     public const string CreditLedgerKey = "CreditLedger";
 
     /// <summary>
@@ -141,9 +141,9 @@ internal static class AnimaticMarksColumn
             {
                 // A JSON object that fails to deserialize, or deserializes to null, falls through
                 // to the warning.
-                if (JsonSerializer.Deserialize<CreditLedger>(ledger, ContentJSON.Options) is { } credited)
+                if (JsonSerializer.Deserialize<CreditLedger>(ledger, ContentJSON.Options) is { } parsed)
                 {
-                    return credited;
+                    return parsed;
                 }
             }
             catch (JsonException)

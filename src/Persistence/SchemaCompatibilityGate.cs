@@ -138,11 +138,11 @@ public static class SchemaCompatibilityGate
         return ReadProbe(databasePath, logger, DiskSchemaGateFileOperations.Instance).Version;
     }
 
-    /// <summary>True when the stored version is one this build works: an absent or unreadable version, version zero (an unstamped file), or version one.</summary>
+    /// <summary>True when the stored version is one this build works: an absent or unreadable version, version zero (an unstamped file), or this build's version.</summary>
     public static bool IsCompatible(int? storedVersion)
     {
-        // Version 2 and above, and any negative value user_version can hold, set the file aside.
-        return storedVersion is null or 0 or 1;
+        // A newer version, and any negative value user_version can hold, set the file aside.
+        return storedVersion is null or 0 or VideoProducerSchema.CurrentSchemaVersion;
     }
 
     /// <summary>An archive name that names no existing file: the millisecond shape, suffixed when that name is taken.</summary>

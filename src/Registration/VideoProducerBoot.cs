@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 
 using Microsoft.Extensions.DependencyInjection;
 
+using TELTATRO.Common.Logging;
 using TELTATRO.FilesContext.Core.Stores;
 using TELTATRO.VideoProducerContext.DataAccess.Domain.Storyboards;
 using TELTATRO.VideoProducerContext.DataAccess.Media;
@@ -22,15 +23,15 @@ public static class VideoProducerBoot
 		SQLiteDatabase database = provider.GetRequiredService<SQLiteDatabase>();
 		// The gate runs against the database file before Initialize, so it sees the schema as it
 		// was on disk.
-		SchemaGateResult gate = SchemaCompatibilityGate.Apply(database.DatabasePath, provider.GetRequiredService<TELTATRO.Common.Logging.IErrorLogger>());
+		SchemaGateResult gate = SchemaCompatibilityGate.Apply(database.DatabasePath, provider.GetRequiredService<IErrorLogger>());
 
 		await database.Initialize(token).ConfigureAwait(false);
 
 		// The one-time data moves need the initialised database and run every launch; only the
 		// clip prompt count is reported.
-		int moved = await new ClipPromptMove(database, provider.GetRequiredService<TELTATRO.Common.Logging.IErrorLogger>()).Run(token).ConfigureAwait(false);
+		int moved = await new ClipPromptMove(database, provider.GetRequiredService<IErrorLogger>()).Run(token).ConfigureAwait(false);
 
-		await new KeyframeTitleFill(database, provider.GetRequiredService<TELTATRO.Common.Logging.IErrorLogger>()).Run(token).ConfigureAwait(false);
+		await new KeyframeTitleFill(database, provider.GetRequiredService<IErrorLogger>()).Run(token).ConfigureAwait(false);
 
 		// The overlay watch is started only when a file-change source is registered.
 		if(provider.GetService<IFileChangeSource>() is not null)
