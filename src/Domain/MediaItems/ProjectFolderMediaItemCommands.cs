@@ -59,13 +59,13 @@ public sealed class ProjectFolderMediaItemCommands
 			
 			// The stored number, creation stamps and update stamps win over the caller's values,
 			// so a save that changes nothing leaves DateUpdated as it was.
-			MediaItem editedOn = home.Media[item._id].Value;
-			item.Number = editedOn.Number;
-			item.DateCreated = editedOn.DateCreated;
-			item.CreatedBy = editedOn.CreatedBy;
+			MediaItem stored = home.Media[item._id].Value;
+			item.Number = stored.Number;
+			item.DateCreated = stored.DateCreated;
+			item.CreatedBy = stored.CreatedBy;
 
-			item.DateUpdated = editedOn.DateUpdated;
-			item.UpdatedBy = editedOn.UpdatedBy;
+			item.DateUpdated = stored.DateUpdated;
+			item.UpdatedBy = stored.UpdatedBy;
 
 			string theirText = home.Media[item._id].Text;
 			string mine = ProjectFolderJson.MediaText(item);
@@ -184,7 +184,7 @@ public sealed class ProjectFolderMediaItemCommands
 
 		return Task.FromResult(_store.Locked(() =>
 		{
-			// READ: the items of the moved folder, each with the project it is kept in.
+			// The items of the moved folder, each with the project it is kept in.
 			List<(LoadedProject Project, MediaItem Item)> moved = _store.Projects()
 				.SelectMany(project => project.Media.Values.Select(stored
 					=> (Project: project, Item: ProjectFolderJson.ReadMedia(stored.Text))))
@@ -192,7 +192,7 @@ public sealed class ProjectFolderMediaItemCommands
 					.StartsWith(oldPrefix, StringComparison.OrdinalIgnoreCase))
 				.ToList();
 			
-			// COMPUTE: where each item stands after the move, and that no two named the same.
+			// Where each item stands after the move, and that no two named the same.
 			HashSet<Guid> movingIDs = [..moved.Select(entry => entry.Item._id)];
 			// The paths that moving items are leaving do not count as taken, so one item may move
 			// onto a path another is vacating.
@@ -213,7 +213,7 @@ public sealed class ProjectFolderMediaItemCommands
 				}
 			}
 
-			// KEEP: each moved item carries where its file is now.
+			// Each moved item carries where its file is now.
 			foreach ((LoadedProject project, MediaItem item) in moved)
 			{
 				AuditStamp.Apply(item, false, _store.Clock);
@@ -298,7 +298,7 @@ public sealed class ProjectFolderMediaItemCommands
 			// once, and the new item may count twice.
 			int retargeted = 0;
 
-			// WHAT: what the old one carried, gathered for the one that stands there instead.
+			// What the old item carries over to the one that stands there instead.
 			MediaCarryOver carried = MediaCarryOver.Of(oldItem, newItem);
 			if (carried.CopyCaption)
 			{
@@ -332,14 +332,14 @@ public sealed class ProjectFolderMediaItemCommands
 			// writes may change.
 			foreach (LoadedProject project in _store.Projects().ToList())
 			{
-				// THE STORYBOARD: every use of the old item becomes a use of the new one, in place.
-				Stored<Core.Domain.Storyboards.Model.Storyboard>? timeline = project.Storyboard;
-				if (timeline?.Text.Contains(oldText, StringComparison.Ordinal) is true)
+				// Every use of the old item becomes a use of the new one, in place.
+				Stored<Core.Domain.Storyboards.Model.Storyboard>? storyboard = project.Storyboard;
+				if (storyboard?.Text.Contains(oldText, StringComparison.Ordinal) is true)
 				{
-					string edited = timeline.Text.Replace(oldText, newText, StringComparison.Ordinal);
+					string edited = storyboard.Text.Replace(oldText, newText, StringComparison.Ordinal);
 					ProjectFolderFiles.WriteIfChanged(ProjectFolderPaths.StoryboardFile(project.Folder), edited);
 					project.Storyboard = new Stored<Core.Domain.Storyboards.Model.Storyboard>(
-						edited, ProjectFolderJson.ReadStoryboard(edited).Item1);
+						edited, ProjectFolderJson.ReadStoryboard(edited).Storyboard);
 					retargeted++;
 				}
 

@@ -48,15 +48,15 @@ namespace TELTATRO.VideoProducerContext.DataAccess.Domain.Presentations
 				// An id the store has not loaded throws.
 				var loaded = _store.ProjectOfPresentation(presentation._id) ?? throw new InvalidOperationException("A new presentation is created into a project folder with IProjectFolderCommands.Create; Save is for one that is already open.");
 				// The number, folder name and audit values are the stored presentation's.
-				var keep = loaded.Presentation.Value;
+				var stored = loaded.Presentation.Value;
 				// The caller's values for these fields are replaced. Any change to them in the
 				// argument is discarded.
-				presentation.Number = keep.Number;
-				presentation.FolderName = keep.FolderName;
-				presentation.DateCreated = keep.DateCreated;
-				presentation.CreatedBy = keep.CreatedBy;
-				presentation.DateUpdated = keep.DateUpdated;
-				presentation.UpdatedBy = keep.UpdatedBy;
+				presentation.Number = stored.Number;
+				presentation.FolderName = stored.FolderName;
+				presentation.DateCreated = stored.DateCreated;
+				presentation.CreatedBy = stored.CreatedBy;
+				presentation.DateUpdated = stored.DateUpdated;
+				presentation.UpdatedBy = stored.UpdatedBy;
 				// Steps get ids before serializing, so the saved text and the baseline both carry
 				// them.
 				foreach (var step in presentation.Steps.Where(candidate => candidate._id == Guid.Empty))
@@ -67,23 +67,23 @@ namespace TELTATRO.VideoProducerContext.DataAccess.Domain.Presentations
 				// A three-way merge: the baseline is this caller's last saved text, savedText is
 				// its edit, and the stored text may hold changes from elsewhere. Without a
 				// baseline, the edit replaces the stored text.
-				var pageText = baseline == null
+				var mergedText = baseline == null
 					? savedText
 					: ProjectFolderJson.PresentationText(ProjectFolderJson.ReadPresentation(ProjectFolderMerge.Text(baseline.Text, savedText, loaded.Presentation.Text, ProjectFolderMerge.PresentationOwned), _store.Dropbox), _store.Dropbox);
 				// The texts are compared as parsed JSON, so a difference only in layout neither
 				// stamps nor writes.
-				if (System.Text.Json.Nodes.JsonNode.DeepEquals(ProjectFolderJson.Node(pageText), ProjectFolderJson.Node(loaded.Presentation.Text)) == false)
+				if (System.Text.Json.Nodes.JsonNode.DeepEquals(ProjectFolderJson.Node(mergedText), ProjectFolderJson.Node(loaded.Presentation.Text)) == false)
 				{
 					AuditStamp.Apply(presentation, false, _store.Clock);
 					// The written text carries the new update stamp.
-					var written = ProjectFolderJson.ReadPresentation(pageText, _store.Dropbox);
+					var written = ProjectFolderJson.ReadPresentation(mergedText, _store.Dropbox);
 					// The merged text still carries the stored update stamp, so the new stamp is
 					// copied into it before writing.
 					written.DateUpdated = presentation.DateUpdated;
 					written.UpdatedBy = presentation.UpdatedBy;
-					pageText = ProjectFolderJson.PresentationText(written, _store.Dropbox);
-					ProjectFolderFiles.WriteIfChanged(ProjectFolderPaths.PresentationFile(loaded.Folder), pageText);
-					loaded.Presentation = new Stored<Presentation>(pageText, ProjectFolderJson.ReadPresentation(pageText, _store.Dropbox));
+					mergedText = ProjectFolderJson.PresentationText(written, _store.Dropbox);
+					ProjectFolderFiles.WriteIfChanged(ProjectFolderPaths.PresentationFile(loaded.Folder), mergedText);
+					loaded.Presentation = new Stored<Presentation>(mergedText, ProjectFolderJson.ReadPresentation(mergedText, _store.Dropbox));
 				}
 				// The baseline is recorded with the unmerged edit even when nothing was written.
 				// An existing baseline keeps its revision.

@@ -55,7 +55,7 @@ public sealed class SQLitePresentationQueries : IPresentationQueries
     /// </summary>
     public Task<IReadOnlyList<Presentation>> All(CancellationToken token = default)
     {
-        return Query($"{NewestFirst}", token);
+        return Query(NewestFirst, token);
     }
     
     /// <summary>
@@ -72,10 +72,10 @@ public sealed class SQLitePresentationQueries : IPresentationQueries
     /// </summary>
     public async Task<Presentation?> ByFolderName(string folderName, CancellationToken token = default)
     {
-        const string command = "vp_fold";
+        const string fold = SQLiteDatabase.FoldFunctionName;
         // SQLite rejects the query if no function by this name has been registered on the
         // connection.
-        return (await Query($"WHERE {command}(folder_name) = {command}(@folderName)", token,
+        return (await Query($"WHERE {fold}(folder_name) = {fold}(@folderName)", token,
             ("@folderName", folderName))).FirstOrDefault();
     }
     #endregion
@@ -148,7 +148,7 @@ public sealed class SQLitePresentationQueries : IPresentationQueries
         return DateOnly.TryParseExact(text, "yyyy-MM-dd",
             CultureInfo.InvariantCulture, DateTimeStyles.None, out DateOnly dueDate)
             ? dueDate
-            : WarnIt<DateOnly?>($"The due_date column of presentation {presentationID} is not a yyyy-MM-dd date; it was read as not set.");
+            : Warn<DateOnly?>($"The due_date column of presentation {presentationID} is not a yyyy-MM-dd date; it was read as not set.");
     }
     
     /// <summary>
@@ -176,7 +176,7 @@ public sealed class SQLitePresentationQueries : IPresentationQueries
         // which parses to infinity.
         return double.IsFinite(seconds)
             ? seconds
-            : WarnIt<double?>($"The target_seconds column of presentation {presentationID} is not a number; it was read as not set.");
+            : Warn<double?>($"The target_seconds column of presentation {presentationID} is not a number; it was read as not set.");
     }
     
     /// <summary>
@@ -202,7 +202,7 @@ public sealed class SQLitePresentationQueries : IPresentationQueries
     /// The one place a read that could not use its column says so and reads as nothing.
     /// </summary>
 #pragma warning disable CS8603
-    private TResult? WarnIt<TResult>(string warning)
+    private TResult? Warn<TResult>(string warning)
     {
         _logger?.AddWarningToErrorLog(warning);
         return default;

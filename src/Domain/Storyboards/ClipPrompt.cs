@@ -14,21 +14,18 @@ internal class ClipPrompt : PersistableEntity
 	public string Transition { get; set; } = "";
 	public string Notes { get; set; } = "";
 	/// <summary>
-	/// PERSISTENCE:
 	/// Seconds the finished clip runs. Null when no duration has been set, which stays
 	/// distinct from a real value.
 	/// </summary>
 	public double? DurationSeconds { get; set; }
 
 	/// <summary>
-	/// PERSISTENCE:
 	/// The keyframe this clip was moved to, addressed by its own Guid. Null means the clip
 	/// has not been moved.
 	/// </summary>
 	public Guid? MovedToKeyframeID { get; set; } = null;
 
 	/// <summary>
-	/// PERSISTENCE:
 	/// Whether the one-time notice about this clip's card has already been logged, so it is
 	/// not repeated.
 	/// </summary>

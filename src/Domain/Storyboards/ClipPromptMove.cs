@@ -52,10 +52,9 @@ namespace TELTATRO.VideoProducerContext.DataAccess.Domain.Storyboards
                 {
                     // Within one write, the storyboard's cards and its log are saved together, so
                     // an entry is marked moved only with its card update in the same transaction.
-                    var added = await _database.Write(
+                    moved += await _database.Write(
                         (connection, transaction) => MoveOnto(connection, transaction, storyboardID),
                         token).ConfigureAwait(false);
-                    moved += added;
                 }
                 catch (Exception ex) when (!(ex is OperationCanceledException))
                 {

@@ -217,7 +217,7 @@ namespace TELTATRO.VideoProducerContext.DataAccess.Domain.Storyboards
         /// </summary>
         static string RequireBinFolder(string binFolder)
         {
-            var clean = FileKeys.RequirePlainRelativePath(binFolder, "binFolder");
+            var clean = FileKeys.RequirePlainRelativePath(binFolder, nameof(binFolder));
             // An empty result means the given path named the store root itself, for example a path
             // made only of separators or dots that normalize away.
             if (clean.Length == 0) { throw new ArgumentException("A storyboard's bin must be a folder below the store root, not the root itself.", nameof(binFolder)); }

@@ -77,10 +77,10 @@ namespace TELTATRO.VideoProducerContext.DataAccess.Domain.Storyboards
 			if (normalized.Length == 0)
 				return null;
 			// Both sides are compared through the database's vp_fold function.
-			const string equal = "vp_fold";
+			const string fold = SQLiteDatabase.FoldFunctionName;
 			// Only the fixed function name is placed in the SQL text; the folder itself goes in as
 			// a parameter.
-			var boards = await Load($"WHERE {equal}(bin_folder) = {equal}(@binFolder)", "", token, ("@binFolder", normalized));
+			var boards = await Load($"WHERE {fold}(bin_folder) = {fold}(@binFolder)", "", token, ("@binFolder", normalized));
 			return boards.FirstOrDefault();
 		}
 
@@ -149,7 +149,7 @@ namespace TELTATRO.VideoProducerContext.DataAccess.Domain.Storyboards
 			var storyboardLabel = SQLiteValue.ReadText(reader[3]);
 			// The animatic's approval, its built version and the credit ledger are read from the base prompt column.
 			var (animaticApproval, animaticBuiltVersion, creditLedger) = AnimaticMarksColumn.Read(reader[4], storyboardLabel, message => _logger.AddWarningToErrorLog(message, LogMetaData.None));
-			var storyboard = new Storyboard {
+			return new Storyboard {
 				_id = SQLiteValue.ReadGuid(reader[0]),
 				Number = Convert.ToInt32(reader[1], CultureInfo.InvariantCulture),
 				Title = SQLiteValue.ReadText(reader[2]),
@@ -168,7 +168,6 @@ namespace TELTATRO.VideoProducerContext.DataAccess.Domain.Storyboards
 				NextStepMarks = ReadJSON(reader[12], new List<NextStepMark>(), "next_step_marks_json", storyboardLabel),
 				Props = ReadJSON(reader[13], new List<Prop>(), "props_json", storyboardLabel)
 			};
-			return storyboard;
 		}
 
 		/// <summary>
