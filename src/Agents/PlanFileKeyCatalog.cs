@@ -94,7 +94,7 @@ public static class PlanFileKeyCatalog
     {
         // false sorts before true, so _id comes first. OrderBy is stable, so the rest keep their
         // StoredProperties order.
-        var by =
+        var keys =
             ProjectFolders.ProjectFolderJson.StoredProperties(
                     type)
                 .Select(property => KeyOf(property, names))
@@ -102,9 +102,9 @@ public static class PlanFileKeyCatalog
                 .ToList();
         // cardOrder is added by hand, after every stored key, and is not marked as set by the app.
         if (type == typeof(Storyboard))
-            by.Add(new PlanFileKey("cardOrder", "list of GUID",
+            keys.Add(new PlanFileKey("cardOrder", "list of GUID",
                 "the card ids in shot order", false));
-        return by;
+        return keys;
     }
 
     private static PlanFileKey KeyOf(JsonPropertyInfo property,

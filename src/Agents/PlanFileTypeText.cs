@@ -10,11 +10,11 @@ internal static class PlanFileTypeText
 {
     public static string Of(JsonPropertyInfo property, IReadOnlyDictionary<System.Type, string> recordNames)
     {
-        var attribute = property.AttributeProvider as PropertyInfo;
+        var info = property.AttributeProvider as PropertyInfo;
         // A property counts as optional when it is Nullable<T> or carries a nullable reference
         // annotation; annotations are read only when the metadata comes from a PropertyInfo.
         var optional = System.Nullable.GetUnderlyingType(property.PropertyType) is not null
-            || (attribute is not null && new NullabilityInfoContext().Create(attribute).ReadState == NullabilityState.Nullable);
+            || (info is not null && new NullabilityInfoContext().Create(info).ReadState == NullabilityState.Nullable);
         var text = Of(System.Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType, recordNames);
         return optional ? text + " or null" : text;
     }

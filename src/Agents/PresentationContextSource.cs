@@ -56,18 +56,18 @@ public sealed class PresentationContextSource : IAgentOwnerContextSource
             ? await _storyboards.ByID(selected, token).ConfigureAwait(false)
             : null;
         var projectFiles = await FilesOf(presentation, token).ConfigureAwait(false);
-        var project = new AgentOwnerContext(
+        var context = new AgentOwnerContext(
             LocalBinFolder.Ensure(
                 _localPaths,
                 PresentationBins.Folder(presentation.FolderName)),
             PresentationContextText.Compose(presentation, storyboard, projectFiles));
         // Only a linked project folder is exposed as an extra directory; otherwise the list is
         // empty, not null.
-        project.AdditionalDirectories = projectFiles is not null
+        context.AdditionalDirectories = projectFiles is not null
             ? [projectFiles.Folder]
             : System.Array.Empty<string>();
 
-        return project;
+        return context;
     }
 
     private async Task<ProjectFilesContext> FilesOf(Presentation presentation, CancellationToken token)

@@ -2,6 +2,7 @@ using TELTATRO.Data.Core;
 using TELTATRO.Common.Logging;
 using TELTATRO.FilesContext.Core.Keys;
 using TELTATRO.FilesContext.Core.Stores;
+using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Queries;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Queries;
@@ -105,7 +106,7 @@ namespace TELTATRO.VideoProducerContext.DataAccess.Media
                     return null;
                 // The bin folder is rebuilt from FolderName rather than taken from the changed
                 // path.
-                return ("Presentation", presentation._id, TELTATRO.VideoProducerContext.Core.Domain.Presentations.Logic.PresentationBins.Folder(presentation.FolderName));
+                return ("Presentation", presentation._id, PresentationBins.Folder(presentation.FolderName));
             }
 
             return null;

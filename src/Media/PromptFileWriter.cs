@@ -56,8 +56,8 @@ namespace TELTATRO.VideoProducerContext.DataAccess.Media
             var relativePath = RelativePath.Join(promptsFolder, fileName);
 
             // A non-null entry means the name is taken and decides between create and replace.
-            var knownPath = await _fileQueries.Find(relativePath, token) != null;
-            if (knownPath && !overwrite)
+            var exists = await _fileQueries.Find(relativePath, token) != null;
+            if (exists && !overwrite)
             {
                 // The name is taken and overwriting was not asked for: report it, write nothing.
                 return new PromptFileResult(relativePath, Wrote: false, AlreadyExisted: true);
@@ -67,7 +67,7 @@ namespace TELTATRO.VideoProducerContext.DataAccess.Media
             // text.
             var normalized = Utf8WithoutByteOrderMark.GetBytes(content.ReplaceLineEndings("\n"));
 
-            if (!knownPath)
+            if (!exists)
             {
                 // ONE content upload into the prompts folder.
                 var created = await Upload(promptsFolder, fileName, normalized, token);
