@@ -42,7 +42,7 @@ public class ProjectFolderJobTests
         return folder;
     }
 
-    [Fact] // J6
+    [Fact]
     public async Task Boot_loads_every_listed_folder_and_counts_those_that_did_not_load()
     {
         await using var host = new Host();
@@ -59,7 +59,7 @@ public class ProjectFolderJobTests
         Assert.Equal("good", (await host.Get<IPresentationQueries>().All()).Single().Prospect);
     }
 
-    [Fact] // J7
+    [Fact]
     public async Task Project_folder_commands_create_open_recheck_and_remove()
     {
         await using var host = new Host();
@@ -101,7 +101,7 @@ public class ProjectFolderJobTests
         Assert.True(File.Exists(Path.Combine(broken, "presentation.json")));
     }
 
-    [Fact] // J8
+    [Fact]
     public async Task Storyboards_live_in_their_folder_and_a_disk_edit_since_the_read_is_merged()
     {
         await using var host = new Host();
@@ -146,7 +146,7 @@ public class ProjectFolderJobTests
         Assert.Null(await queries.ByID(board));
     }
 
-    [Fact] // J9
+    [Fact]
     public async Task Presentations_save_merged_stamp_only_when_changed_and_delete()
     {
         await using var host = new Host();
@@ -182,7 +182,7 @@ public class ProjectFolderJobTests
         Assert.Empty(await queries.All());
     }
 
-    [Fact] // J10
+    [Fact]
     public async Task Media_items_are_kept_one_file_each_through_every_command()
     {
         await using var host = new Host();
@@ -236,7 +236,7 @@ public class ProjectFolderJobTests
         catch (System.ComponentModel.Win32Exception) { return false; }
     }
 
-    [Fact] // J11
+    [Fact]
     public async Task A_folder_with_problems_loads_lists_them_and_each_store_repair_clears_its_problem()
     {
         await using var host = new Host();
@@ -310,7 +310,7 @@ public class ProjectFolderJobTests
         Assert.Equal(Loaded, (await host.Get<IProjectFolderQueries>().All()).Single().Status);
     }
 
-    [Fact] // J12
+    [Fact]
     public async Task A_file_changed_on_disk_is_reloaded_and_Saved_raised()
     {
         await using var host = new Host();

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Text.Json;
 
 namespace TELTATRO.VideoProducerContext.DataAccess.ProjectFolders;
 

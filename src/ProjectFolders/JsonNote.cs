@@ -1,7 +1,5 @@
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Model;
 
-using System.Text.Json;
-
 namespace TELTATRO.VideoProducerContext.DataAccess.ProjectFolders;
 
 /// <summary>

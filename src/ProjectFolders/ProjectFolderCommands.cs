@@ -1,3 +1,4 @@
+using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Model;
@@ -47,7 +48,7 @@ public sealed class ProjectFolderCommands : IProjectFolderCommands
 					Directory.CreateDirectory(path);
 					var loaded =
 						ProjectFolderWriter.WriteNew(path, _store.Dropbox, presentation, null,
-							Array.Empty<TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model.MediaItem>());
+							Array.Empty<MediaItem>());
 					// A non-null complaint means the store would not take the loaded project, and
 					// the create fails with it.
 					var complaint = _store.AddWritten(loaded);

@@ -74,7 +74,7 @@ internal static class ProjectFolderJson
 		// a, "x"] reads as [a, b].
 		if (node[CardOrderName] is JsonArray cards)
 			foreach (var item in cards)
-				if (item is JsonValue handle && handle.TryGetValue<Guid>(out var cardID) && !order.Contains(cardID))
+				if (item is JsonValue value && value.TryGetValue<Guid>(out var cardID) && !order.Contains(cardID))
 					order.Add(cardID);
 
 		// Removed so the storyboard's deserialization sees only its own fields.
@@ -91,8 +91,7 @@ internal static class ProjectFolderJson
 	{
 		// The default goes on the node before deserializing, so the entity never sees a missing
 		// quality.
-		var copy = ParseCard(text);
-		return LenientJson.Deserialize<Keyframe>(copy, Options, notes, "The card file is empty.");
+		return LenientJson.Deserialize<Keyframe>(ParseCard(text), Options, notes, "The card file is empty.");
 	}
 
 	/// <summary>

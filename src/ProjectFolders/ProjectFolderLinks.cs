@@ -5,7 +5,6 @@ using System.Linq;
 using TELTATRO.Data.Core;
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
-using TELTATRO.VideoProducerContext.DataAccess.ProjectFolders;
 
 namespace TELTATRO.VideoProducerContext.DataAccess.ProjectFolders
 {
@@ -91,7 +90,7 @@ namespace TELTATRO.VideoProducerContext.DataAccess.ProjectFolders
 
             // Records without an id are never given one here, so the result stays true while any
             // remain, even when nothing was renamed.
-            return changed ? true : Records(storyboard).Any(record => record.ID == System.Guid.Empty);
+            return changed || Records(storyboard).Any(record => record.ID == System.Guid.Empty);
         }
 
         // ----- Reading the storyboard -----
@@ -290,7 +289,7 @@ namespace TELTATRO.VideoProducerContext.DataAccess.ProjectFolders
 
             // The view is judged through ViewOf against the card's location, so a view id is
             // reported whenever ViewOf finds nothing for the card.
-            if (card.LocationViewID is { } viewID
+            if (card.LocationViewID is not null
                 && Core.Domain.Storyboards.Logic.KeyframeLocation.ViewOf(storyboard, card) is null)
             {
                 yield return new DeadLink(card._id,

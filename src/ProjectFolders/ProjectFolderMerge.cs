@@ -31,20 +31,20 @@ internal static class ProjectFolderMerge
   JsonObject result = [];
   // Keys from all three copies are visited, so a field present only in the baseline is still
   // considered, and dropped if the merge leaves it absent.
-  foreach (var id in held.Select(pair => pair.Key).Union(caller.Select(pair => pair.Key)).Union(baseline.Select(pair => pair.Key)))
+  foreach (var key in held.Select(pair => pair.Key).Union(caller.Select(pair => pair.Key)).Union(baseline.Select(pair => pair.Key)))
   {
    // Records whose copy decides between absent and JSON null: the file's when the caller left the
    // field untouched or it is held-only, otherwise the caller's.
-   bool disk = heldOnly.Contains(id) || JsonNode.DeepEquals(caller[id], baseline[id]);
-   JsonNode? value = heldOnly.Contains(id) ? held[id]
-    : WholeValues.Contains(id) ? Whole(baseline[id], caller[id], held[id])
-    : Value(baseline[id], caller[id], held[id]);
+   bool heldDecides = heldOnly.Contains(key) || JsonNode.DeepEquals(caller[key], baseline[key]);
+   JsonNode? value = heldOnly.Contains(key) ? held[key]
+    : WholeValues.Contains(key) ? Whole(baseline[key], caller[key], held[key])
+    : Value(baseline[key], caller[key], held[key]);
    // A null result stays out of the output when the deciding side has no such key, so a field that
    // was removed is not written back as an explicit null.
-   if (value is null && !(disk? held: caller).ContainsKey(id)) continue;
+   if (value is null && !(heldDecides? held: caller).ContainsKey(key)) continue;
    // A JsonNode can belong to only one parent, so the value is cloned out of its source tree
    // before being attached here.
-   result[id] = value?.DeepClone();
+   result[key] = value?.DeepClone();
   }
   return result;
  }

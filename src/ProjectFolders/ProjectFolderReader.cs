@@ -255,12 +255,12 @@ internal static class ProjectFolderReader
                 continue;
             }
 
-            var heldID = idOf(stored.Value);
-            if (heldID != recordID)
+            var contentID = idOf(stored.Value);
+            if (contentID != recordID)
             {
                 // The file name is the identity; the _id inside follows it, so
                 // what the app reports about the record is the file's name.
-                var what = heldID == Guid.Empty ? "no usable _id" : $"the _id {heldID:D}";
+                var what = contentID == Guid.Empty ? "no usable _id" : $"the _id {contentID:D}";
                 // Guid.Empty is worded as "no usable _id" rather than shown as an id of zeros.
                 problems.Add(name, ProjectFileProblemKind.FileNameDoesNotMatchContent, recordID,
                     $"The file name is {recordID:D} but the file holds {what}. The app uses the file name.");

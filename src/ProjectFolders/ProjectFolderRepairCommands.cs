@@ -29,7 +29,7 @@ public sealed class ProjectFolderRepairCommands : IProjectFileRepairCommands
     /// <inheritdoc />
     public Task Repair(Guid presentationID, string file, ProjectFileRepair repair, CancellationToken token = default)
     {
-        (string Folder, List<ProjectFileProblem> Problems) = _store.Locked(() =>
+        (string folder, List<ProjectFileProblem> problems) = _store.Locked(() =>
         {
             LoadedProject project = _store.ProjectOfPresentation(presentationID)
                 ?? throw new KeyNotFoundException($"No presentation with id {presentationID} is open.");
@@ -38,7 +38,7 @@ public sealed class ProjectFolderRepairCommands : IProjectFileRepairCommands
             return (project.Folder, project.Problems.Where(problem => problem.File == file).ToList());
         });
 
-        Apply(Folder, file, repair, Problems, isLoaded: true);
+        Apply(folder, file, repair, problems, isLoaded: true);
         return Task.CompletedTask;
     }
 
@@ -161,14 +161,14 @@ public sealed class ProjectFolderRepairCommands : IProjectFileRepairCommands
             return project.Storyboard?.Text;
 
         // Only card and media files have GUID names, so any other name has no held copy.
-        if (!Guid.TryParseExact(Path.GetFileNameWithoutExtension(file), "D", out Guid ID))
+        if (!Guid.TryParseExact(Path.GetFileNameWithoutExtension(file), "D", out Guid id))
             return null;
 
         // The "cards/" prefix is matched ignoring case, while the two record names are matched
         // exactly.
         return file.StartsWith("cards/", StringComparison.OrdinalIgnoreCase)
-            ? project.Cards.GetValueOrDefault(ID)?.Text
-            : project.Media.GetValueOrDefault(ID)?.Text;
+            ? project.Cards.GetValueOrDefault(id)?.Text
+            : project.Media.GetValueOrDefault(id)?.Text;
     }
 
 
@@ -191,11 +191,11 @@ public sealed class ProjectFolderRepairCommands : IProjectFileRepairCommands
             ?? throw new InvalidOperationException("The storyboard is not open.");
 
         // Here a link is dead when it names no media the loaded project holds.
-        HashSet<Guid> keyKnown = project.Media.Keys.ToHashSet();
+        HashSet<Guid> mediaIDs = project.Media.Keys.ToHashSet();
 
         if (file == "storyboard.json")
         {
-            if (ProjectFolderLinks.DropDeadLinks(storyboard, keyKnown))
+            if (ProjectFolderLinks.DropDeadLinks(storyboard, mediaIDs))
                 _storyboardCommands.Save(storyboard).Wait();
         }
         else
@@ -204,7 +204,7 @@ public sealed class ProjectFolderRepairCommands : IProjectFileRepairCommands
             Keyframe keyframe = storyboard.Keyframes.First(keyframe => keyframe._id ==
                 Guid.ParseExact(Path.GetFileNameWithoutExtension(file), "D"));
 
-            if (ProjectFolderLinks.DropDeadLinks(keyframe, storyboard, keyKnown))
+            if (ProjectFolderLinks.DropDeadLinks(keyframe, storyboard, mediaIDs))
                 _storyboardCommands.SaveKeyframe(keyframe).Wait();
         }
     }

@@ -1,5 +1,6 @@
 using TELTATRO.Common.Logging;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
+using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 
 namespace TELTATRO.VideoProducerContext.DataAccess.ProjectFolders;
 
@@ -17,7 +18,7 @@ internal static class ProjectFolderTitleFill
     {
         // Copied with ToList first, because the loop assigns into project.Cards and changing a
         // dictionary while enumerating it throws.
-        foreach ((Guid cardID, Stored<VideoProducerContext.Core.Domain.Storyboards.Model.Keyframe> stored) in project.Cards.Where(pair => !ProjectFolderJson.HasTitle(pair.Value.Text) && KeyframeTitles.Derive(pair.Value.Value).Length > 0).ToList())
+        foreach ((Guid cardID, Stored<Keyframe> stored) in project.Cards.Where(pair => !ProjectFolderJson.HasTitle(pair.Value.Text) && KeyframeTitles.Derive(pair.Value.Value).Length > 0).ToList())
         {
             try
             {
@@ -25,7 +26,7 @@ internal static class ProjectFolderTitleFill
                 ProjectFolderFiles.WriteIfChanged(ProjectFolderPaths.CardFile(project.Folder, cardID), text);
                 // The in-memory card is replaced only after the file write succeeds, so memory
                 // matches disk.
-                project.Cards[cardID] = new Stored<VideoProducerContext.Core.Domain.Storyboards.Model.Keyframe>(text, ProjectFolderJson.ReadCard(text));
+                project.Cards[cardID] = new Stored<Keyframe>(text, ProjectFolderJson.ReadCard(text));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

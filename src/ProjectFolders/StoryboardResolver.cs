@@ -40,7 +40,7 @@ internal static class StoryboardResolver
          {
             string text = ProjectFolderJson.CardText(card);
             // A card whose text already matches the disk is not written again.
-            if (!project.Cards.TryGetValue(card._id, out Stored<Keyframe> on) || on.Text != text)
+            if (!project.Cards.TryGetValue(card._id, out Stored<Keyframe> diskCard) || diskCard.Text != text)
             {
                texts[card._id] = text;
             }
@@ -75,13 +75,13 @@ internal static class StoryboardResolver
       {
          string text = ProjectFolderJson.CardText(card);
          ReadMark? baseline = baselines.Of(card);
-         bool onDisk = project.Cards.TryGetValue(card._id, out Stored<Keyframe> on);
+         bool onDisk = project.Cards.TryGetValue(card._id, out Stored<Keyframe> diskCard);
 
          if (baseline == null)
          {
             // A card with no baseline is new to this edit. Its baseline is stamped with the mark's
             // revision.
-            if (!onDisk || on!.Text != text) { cardTexts[card._id] = text; }
+            if (!onDisk || diskCard!.Text != text) { cardTexts[card._id] = text; }
             baselines.Record(card, text, mark.Revision);
          }
          else if (text == baseline.Text)
@@ -94,9 +94,9 @@ internal static class StoryboardResolver
          {
             // Changed here and on disk since the read: both changes are merged against the
             // baseline. Changed here only: the edit's text is written.
-            cardTexts[card._id] = onDisk && on!.Text != baseline.Text
+            cardTexts[card._id] = onDisk && diskCard!.Text != baseline.Text
                ? ProjectFolderJson.CardText(ProjectFolderJson.ReadCard(
-                  ProjectFolderMerge.Text(baseline.Text, text, on.Text, Array.Empty<string>())))
+                  ProjectFolderMerge.Text(baseline.Text, text, diskCard.Text, Array.Empty<string>())))
                : text;
             // Re-based to the edit's text while keeping the revision it was first read at.
             baselines.Record(card, text, baseline.Revision);

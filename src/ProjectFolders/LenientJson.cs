@@ -72,8 +72,8 @@ internal static class LenientJson
         foreach (string key in node.Select(pair => pair.Key).Where(key => !known.Contains(key, StringComparer.OrdinalIgnoreCase) && !RetiredKeys.Contains(key, StringComparer.OrdinalIgnoreCase)))
         {
             string? suggestion = Closest(key, known);
-            string later = suggestion == null ? "" : $" Did you mean `{suggestion}`?";
-            notes.Add(new JsonNote(ProjectFileProblemKind.UnknownKeyWillBeDroppedOnSave, $"The key `{prefix}{key}` is not one the app knows, so the next save from the app drops it.{later}"));
+            string hint = suggestion == null ? "" : $" Did you mean `{suggestion}`?";
+            notes.Add(new JsonNote(ProjectFileProblemKind.UnknownKeyWillBeDroppedOnSave, $"The key `{prefix}{key}` is not one the app knows, so the next save from the app drops it.{hint}"));
         }
     }
 
@@ -92,8 +92,8 @@ internal static class LenientJson
     {
         // A prefix match in either direction wins before edit distance, so `dur` suggests
         // `duration` and `durationMs` suggests `duration`.
-        string? contains = known.FirstOrDefault(name => name.StartsWith(key, StringComparison.OrdinalIgnoreCase) || key.StartsWith(name, StringComparison.OrdinalIgnoreCase));
-        if (contains != null) return contains;
+        string? prefixMatch = known.FirstOrDefault(name => name.StartsWith(key, StringComparison.OrdinalIgnoreCase) || key.StartsWith(name, StringComparison.OrdinalIgnoreCase));
+        if (prefixMatch != null) return prefixMatch;
         (string? name, int distance) best = known.Select(name => (name, distance: Distance(key.ToLowerInvariant(), name.ToLowerInvariant()))).OrderBy(pair => pair.distance).FirstOrDefault();
         // Allowed edits are max(2, length/4): a 12-character key may differ by 3, anything under
         // 12 by 2. An empty known list gives a null name and no suggestion.
@@ -171,7 +171,7 @@ internal static class LenientJson
         {
             // Looks up the stored spelling first, because the match that found this key ignored
             // case.
-            if (parent is JsonObject node) { KeyValuePair<string, JsonNode?> pair = node.First(pair => string.Equals(pair.Key, (string)key!, StringComparison.OrdinalIgnoreCase)); node.Remove(pair.Key); return; }
+            if (parent is JsonObject node) { KeyValuePair<string, JsonNode?> pair = node.First(candidate => string.Equals(candidate.Key, (string)key!, StringComparison.OrdinalIgnoreCase)); node.Remove(pair.Key); return; }
             // Later items shift down, so other targets in the same array then point one place off.
             if (parent is JsonArray items) items.RemoveAt((int)key!);
         }
@@ -197,7 +197,7 @@ internal static class LenientJson
     {
         if (parent is JsonObject node && segment is string key)
         {
-            KeyValuePair<string, JsonNode?> pair = node.FirstOrDefault(pair => string.Equals(pair.Key, key, StringComparison.OrdinalIgnoreCase));
+            KeyValuePair<string, JsonNode?> pair = node.FirstOrDefault(candidate => string.Equals(candidate.Key, key, StringComparison.OrdinalIgnoreCase));
             // A default pair has a null Key, which is how no match is told apart from a null
             // value.
             if (pair.Key != null) return (true, pair.Value);
