@@ -2,7 +2,7 @@ namespace TELTATRO.VideoProducerContext.DataAccess.ProjectFolders;
 
 using System.Text;
 
-/// <summary>The few inches of file system this slice touches, and no more: read one file as text, write one only if it
+/// <summary>The few inches of file system the project-folder back end touches, and no more: read one file as text, write one only if it
 /// changed - so an edit that saves the text already there does not bump its date or fire a watcher event - and remove one.
 /// Writes go to a sibling temporary name first. Dropbox watches the folder and lists a partly written file it has not yet
 /// met, so a plain write could announce <c>presentation.json</c> before its storyboard. A move onto the finished name is one

@@ -27,7 +27,7 @@ internal static class ProjectFolderJson
 	/// computer's folder (<see cref="DropboxRoots.ToLocal"/>).</summary>
 	private const string ContentRootPathName = "contentRootPath";
 
-	/// <summary>One serializer for everything the slice writes, so no two parents spell a name differently: camelCase, two
+	/// <summary>One serializer for everything the project-folder back end writes, so no two parents spell a name differently: camelCase, two
 	/// spaces, a line feed, and the characters written through unescaped.</summary>
 	private static readonly JsonSerializerOptions Options = Build();
 
